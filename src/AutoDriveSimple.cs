@@ -12,9 +12,9 @@ public class AutoDriveSimple : Script
 {
     // Destination where the player wants to go
     private Vector3 destinationPosition;
-    private const string IniPath = "scripts\\AutoDriver.ini";
-    private const string CarGenCsvPath = "scripts\\cargens.csv";
-    private const string PathsCsvPath = "scripts\\paths.csv";
+    private const string IniPath = "scripts/AutoDriver.ini";
+    private const string CarGenCsvPath = "scripts/cargens.csv";
+    private const string PathsCsvPath = "scripts/paths.csv";
     private const float CarGenHeadingOffsetDeg = 0.0f; // adjust if CarGens are 180° out of phase
     private const int ParkMode = 0;
 
