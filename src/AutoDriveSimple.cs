@@ -1121,8 +1121,9 @@ public class AutoDriveSimple : Script
 
                 // The drive task is reissued every 3 seconds so the vehicle keeps heading to the
                 // stored destination even if the game drops or replaces the task; helicopters are
-                // skipped because their heli mission was issued once at start.
-                if (!vehicle.Model.IsHelicopter && Game.GameTime - lastDestinationDriveTaskTime > 3000)
+                // skipped because their heli mission was issued once at start, and wander because it
+                // has no destination.
+                if (!vehicle.Model.IsHelicopter && destinationPosition != Vector3.Zero && Game.GameTime - lastDestinationDriveTaskTime > 3000)
                 {
                     float speedMph = isAggressiveMode ? 44.7f : 33.5f;
                     VehicleDrivingFlags flags = isAggressiveMode ? GetAggressiveDrivingFlags() : GetNormalDrivingFlags();
@@ -1145,7 +1146,7 @@ public class AutoDriveSimple : Script
 
                 // The 10 m arrival check runs after the parking check, so when a parking spot lies
                 // within its radius the vehicle parks instead of stopping at the raw destination.
-                if (vehicle.Position.DistanceTo(destinationPosition) <= 10f)
+                if (destinationPosition != Vector3.Zero && vehicle.Position.DistanceTo(destinationPosition) <= 10f)
                 {
                     isAutoDriving = false;
                     isAggressiveMode = false;
@@ -1755,8 +1756,9 @@ public class AutoDriveSimple : Script
         targetCarGenSpot = null;
         parkInitiated = false;
 
-        // Wander leaves destinationPosition unchanged, so OnTick's normal branch keeps reissuing
-        // drive tasks to the old destination and can end wander when it arrives.
+        // Wander has no destination, so OnTick's normal branch neither reissues a drive task nor
+        // ends the mode on arrival.
+        destinationPosition = Vector3.Zero;
         isAutoDriving = true;
         isAggressiveMode = false;
 

@@ -29,6 +29,24 @@ public class AutoDriveSimpleTests : IDisposable
     // Writes a file of the script's scripts/ folder.
     private void Write(string name, params string[] lines) => File.WriteAllLines(Path.Combine("scripts", name), lines);
 
+    // Creates the script as the host does, then runs host commands; returns what they printed.
+    private string Start(params string[] lines)
+    {
+        new AutoDriveSimple();
+        return Run(lines);
+    }
+
+    private string Run(params string[] lines)
+    {
+        output.GetStringBuilder().Clear();
+        foreach (string line in lines)
+        {
+            Host.Execute(line);
+        }
+
+        return output.ToString();
+    }
+
     [Fact]
     public void StartShowsHowManyRoadNodesAndParkingSpotsItLoaded()
     {
@@ -38,5 +56,16 @@ public class AutoDriveSimpleTests : IDisposable
         new AutoDriveSimple();
 
         Assert.Contains("Subtitle: Loaded: 2 road nodes | 2 parking spots", output.ToString());
+    }
+
+    [Fact]
+    public void WanderIssuesTheWanderTaskAndTicksDoNotReplaceIt()
+    {
+        string printed = Start("car 0 0 0", "press F9", "tick 2000", "tick 2000");
+
+        string wandering = printed.Substring(printed.IndexOf("TASK_VEHICLE_DRIVE_WANDER(1, 2,"));
+        Assert.DoesNotContain("TASK_VEHICLE_DRIVE_TO_COORD", wandering);
+        Assert.DoesNotContain("Destination reached", wandering);
+        Assert.Equal(2, wandering.Split(new[] { "SET_DRIVE_TASK_CRUISE_SPEED" }, StringSplitOptions.None).Length - 1);
     }
 }
