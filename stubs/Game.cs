@@ -163,7 +163,7 @@ namespace GTA
 
         public float Speed { get; set; }
 
-        public Vector3 ForwardVector { get; set; } = new Vector3(0, 1, 0);
+        public Vector3 ForwardVector { get; } = new Vector3(0, 1, 0);
 
         public bool Wanted { get; set; }
     }
