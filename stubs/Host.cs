@@ -54,7 +54,8 @@ namespace GTA
         private static Action Parse(string[] words)
         {
             Ped player = Sim.PlayerPed;
-            switch (words[0].ToLowerInvariant())
+            string name = words[0].ToLowerInvariant();
+            switch (name)
             {
                 case "foot":
                     Vector3 spot = Point(Count(words, 4, 4), 1);
@@ -62,7 +63,7 @@ namespace GTA
                 case "car":
                 case "heli":
                     Vector3 start = Point(Count(words, 4, 4), 1);
-                    bool isHelicopter = words[0].ToLowerInvariant() == "heli";
+                    bool isHelicopter = name == "heli";
                     return () => player.CurrentVehicle = Sim.AddVehicle(start, isHelicopter);
                 case "move":
                     Vector3 to = Point(Count(words, 4, 5), 1);
@@ -83,13 +84,14 @@ namespace GTA
                     return AddVehicle(Count(words, 4, 8));
                 case "remove":
                     int handle = (int)Number(Count(words, 2, 2)[1]);
-                    return () => Sim.RemoveVehicle(Sim.Vehicles.Find(vehicle => vehicle.Handle == handle));
+                    Vehicle removed = Sim.Vehicles.Find(vehicle => vehicle.Handle == handle) ?? throw new FormatException($"no vehicle {handle}");
+                    return () => Sim.RemoveVehicle(removed);
                 case "blip":
                     int sprite = (int)Number(Count(words, 5, 5)[1]);
                     Vector3 place = Point(words, 2);
                     return () => Sim.Print($"blip {Sim.AddBlip(sprite, place).Handle}");
                 case "waypoint":
-                    if (Count(words, 2, 4)[1] == "off")
+                    if (words.Length == 2 && words[1] == "off")
                     {
                         return () => Sim.Waypoint = null;
                     }
@@ -104,7 +106,7 @@ namespace GTA
                     return () => Sim.Obstacles.Add(obstacle);
                 case "hold":
                 case "release":
-                    return Hold(Count(words, 3, 3), words[0].ToLowerInvariant() == "hold");
+                    return Hold(Count(words, 3, 3), name == "hold");
                 case "press":
                     Keys key = Name<Keys>(Count(words, 2, 2)[1]);
                     return () => Sim.PressKey(key);
