@@ -1146,7 +1146,11 @@ public class AutoDriveSimple : Script
 
                 // The 10 m arrival check runs after the parking check, so when a parking spot lies
                 // within its radius the vehicle parks instead of stopping at the raw destination.
-                if (destinationPosition != Vector3.Zero && vehicle.Position.DistanceTo(destinationPosition) <= 10f)
+                // Helicopters hover 30 m above the waypoint, so only their ground distance counts.
+                float distToDestination = vehicle.Model.IsHelicopter
+                    ? vehicle.Position.DistanceTo2D(destinationPosition)
+                    : vehicle.Position.DistanceTo(destinationPosition);
+                if (destinationPosition != Vector3.Zero && distToDestination <= 10f)
                 {
                     isAutoDriving = false;
                     isAggressiveMode = false;
@@ -1336,9 +1340,8 @@ public class AutoDriveSimple : Script
         // ---- 1. Vehicle clearance check ----
         float clearRadius = Math.Max(4.0f, spot.Radius + 3.0f);
 
-        // Nearby vehicles are gathered around the player, not the spot, within 30 m; when the spot
-        // is farther away, vehicles around the spot are not seen by this check.
-        Vehicle[] nearbyVehs = World.GetNearbyVehicles(Game.Player.Character, 30.0f);
+        // Nearby vehicles are gathered within 30 m of the spot.
+        Vehicle[] nearbyVehs = World.GetNearbyVehicles(spot.Position, 30.0f);
 
         foreach (Vehicle veh in nearbyVehs)
         {
@@ -1355,12 +1358,12 @@ public class AutoDriveSimple : Script
         // ---- 2. Obstacle check (walls, buildings, objects) ----
         // Cast a ray in the direction the car will face after parking.
         Vector3 rayOrigin = spot.Position + new Vector3(0, 0, 1.5f);  // raised slightly
-        // Heading is converted to radians and used as a direction with cos for X and sin for Y,
-        // e.g. heading 90 gives (0,1,0).
+        // Game headings start at north (+Y) and turn counterclockwise, e.g. heading 90 gives
+        // (-1,0,0).
         float headingRad = spot.Heading * ((float)Math.PI / 180f);
         Vector3 parkDir = new Vector3(
+            -(float)Math.Sin(headingRad),
             (float)Math.Cos(headingRad),
-            (float)Math.Sin(headingRad),
             0);
 
         float rayLength = 4.0f; // must be clear far enough to fit the car

@@ -71,8 +71,10 @@ namespace GTA
 
         public static float GetGroundHeight(Vector3 position) => Sim.GroundHeight;
 
-        public static Vehicle[] GetNearbyVehicles(Ped ped, float radius) =>
-            Sim.Vehicles.Where(vehicle => vehicle.Position.DistanceTo(ped.Position) <= radius).ToArray();
+        public static Vehicle[] GetNearbyVehicles(Ped ped, float radius) => GetNearbyVehicles(ped.Position, radius);
+
+        public static Vehicle[] GetNearbyVehicles(Vector3 position, float radius) =>
+            Sim.Vehicles.Where(vehicle => vehicle.Position.DistanceTo(position) <= radius).ToArray();
 
         public static RaycastResult Raycast(Vector3 source, Vector3 target, IntersectFlags options, Entity ignoreEntity)
         {

@@ -20,6 +20,8 @@ namespace GTA.Math
 
         public float DistanceTo(Vector3 other) => (float)System.Math.Sqrt((this - other).LengthSquared());
 
+        public float DistanceTo2D(Vector3 other) => (float)System.Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y));
+
         public void Normalize()
         {
             float length = (float)System.Math.Sqrt(LengthSquared());

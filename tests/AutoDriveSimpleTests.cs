@@ -142,7 +142,7 @@ public class AutoDriveSimpleTests : IDisposable
     {
         Write("cargens.csv", "x,y,z,heading,radius", "0,310,0,0,4", "0,320,0,0,4", "0,330,0,0,4");
 
-        Start("car 0 290 0", "vehicle -3 310 0", "obstacle 2 320 1", "waypoint 0 300 0", "press F5");
+        Start("car 0 0 0", "vehicle -3 310 0", "obstacle 1 321 1", "waypoint 0 300 0", "press F5");
         string printed = Run("move 0 321 0 5", "tick 100", "move 0 331 0 5", "tick 100", "tick 100");
         Assert.Equal(1, Count(printed, "TASK_VEHICLE_PARK(1, 2, 0, 330, 0, 0, 0, 1.2, True)"));
         Assert.DoesNotContain("TASK_VEHICLE_PARK(1, 2, 0, 320", printed);
