@@ -1583,7 +1583,7 @@ public class AutoDriveSimple : Script
         Vehicle[] nearby = World.GetNearbyVehicles(Game.Player.Character, maxDistance);
 
         // Prefer vehicles with a blip, then the one closest to the objective (or to the player if there is none).
-        bool preferObjective = false;
+        bool bestHasBlip = false;
 
         foreach (Vehicle veh in nearby)
         {
@@ -1594,17 +1594,17 @@ public class AutoDriveSimple : Script
             float objectiveDist = (objective != Vector3.Zero) ? veh.Position.DistanceTo(objective) : veh.Position.DistanceTo(Game.Player.Character.Position);
 
             // A blip-marked vehicle outranks any vehicle without a blip
-            if (hasBlip && !preferObjective)
+            if (hasBlip && !bestHasBlip)
             {
                 best = veh;
                 bestScore = objectiveDist;
-                preferObjective = true;
+                bestHasBlip = true;
             }
-            else if (hasBlip == preferObjective && objectiveDist < bestScore)
+            else if (hasBlip == bestHasBlip && objectiveDist < bestScore)
             {
                 best = veh;
                 bestScore = objectiveDist;
-                preferObjective = hasBlip;
+                bestHasBlip = hasBlip;
             }
         }
 
