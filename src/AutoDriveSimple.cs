@@ -281,8 +281,7 @@ public class AutoDriveSimple : Script
             value = value.Substring(0, commentIndex);
         }
 
-        value = value.Trim().Trim('"');
-        return value;
+        return value.Trim().Trim('"');
     }
 
     private bool IsModifierActive()
@@ -387,8 +386,7 @@ public class AutoDriveSimple : Script
     {
         roadSpeedData.Clear();
 
-        bool loadedPathsCsv = LoadRoadSpeedCsv(PathsCsvPath);
-        return loadedPathsCsv;
+        return LoadRoadSpeedCsv(PathsCsvPath);
     }
 
     /// <summary>
